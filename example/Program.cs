@@ -8,6 +8,7 @@ using UnityEngine;
 
 // The loader: adds the plug-in (its Awake runs) and REPOLib's registration of the Genesis prefab.
 GenesisPlugin plugin = new GameObject("BepInEx").AddComponent<GenesisPlugin>();
+UnityEngine.Object.DontDestroyOnLoad(plugin);
 foreach (object e in plugin.Config.Entries)
 {
     dynamic entry = e;

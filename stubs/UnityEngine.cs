@@ -19,6 +19,9 @@ namespace UnityEngine
             GameObject.Scene.Where(g => includeInactive || g.activeInHierarchy)
                 .SelectMany(g => g is T t ? new[] { t } : g.Components.OfType<T>().ToArray()).ToArray();
 
+        /// <summary>Keeps the object when a new scene is loaded.</summary>
+        public static void DontDestroyOnLoad(Object target) => ((target as GameObject) ?? (target as Component).gameObject).KeepOnLoad = true;
+
         /// <summary>Like Unity, the object goes at the end of the current frame.</summary>
         public static void Destroy(Object obj)
         {
@@ -48,6 +51,7 @@ namespace UnityEngine
     public class GameObject : Object
     {
         internal static readonly List<GameObject> Scene = new List<GameObject>();
+        internal bool KeepOnLoad;
         internal readonly List<Component> Components = new List<Component>();
         readonly HashSet<Component> awoken = new HashSet<Component>();
         public Transform transform { get; }
@@ -181,8 +185,8 @@ namespace UnityEngine
         /// <summary>Empties the scene, as loading a new one would.</summary>
         public static void Clear()
         {
-            GameObject.Scene.Clear();
-            Coroutines.Clear();
+            GameObject.Scene.RemoveAll(g => !g.KeepOnLoad);
+            Coroutines.RemoveAll(c => !c.Owner.gameObject.KeepOnLoad);
             Doomed.Clear();
         }
     }
