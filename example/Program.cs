@@ -6,6 +6,8 @@ using Photon.Pun;
 using REPOLib.Modules;
 using UnityEngine;
 
+UnityEngine.Random.InitState(args.Length > 0 ? int.Parse(args[0]) : 7);
+
 // The loader: adds the plug-in (its Awake runs) and REPOLib's registration of the Genesis prefab.
 GenesisPlugin plugin = new GameObject("BepInEx").AddComponent<GenesisPlugin>();
 UnityEngine.Object.DontDestroyOnLoad(plugin);
