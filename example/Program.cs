@@ -1,7 +1,6 @@
 // The start: does the loader's and the game's part, as no loader or game runs here.
 using System;
 using System.Linq;
-using BepInEx.Configuration;
 using Photon.Pun;
 using REPOLib.Modules;
 using UnityEngine;
