@@ -116,7 +116,15 @@ public class GenesisHealBehaviour : MonoBehaviourPun
             PlayerAvatar player = PlayerAvatar.instance;
             if (player != null)
             {
-                photonView.RPC("TriggerChatRPC", RpcTarget.All, GenesisLines.GetRandomLine(GenesisLines.LType.Warning), player.photonView.ViewID);
+                string line = GenesisLines.GetRandomLine(GenesisLines.LType.Warning);
+                if (SemiFunc.IsMultiplayer())
+                {
+                    photonView.RPC("TriggerChatRPC", RpcTarget.All, line, player.photonView.ViewID);
+                }
+                else
+                {
+                    TriggerChatRPC(line, player.photonView.ViewID);
+                }
             }
         }
 
