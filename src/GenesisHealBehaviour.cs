@@ -17,7 +17,7 @@ public class GenesisHealBehaviour : MonoBehaviourPun
     /// Zero or less means petting bites instead of healing. Example: two players with
     /// GenesisPatience level 1 each give 3 + 1 + 1 = 5.
     /// </summary>
-    public int petsLeft = 3;
+    public int petsLeft = GenesisPlugin.maxPets;
     /// <summary>
     /// Set on the first heal that changes value and reused afterwards, so every later heal removes
     /// the same amount.
@@ -102,7 +102,7 @@ public class GenesisHealBehaviour : MonoBehaviourPun
             var player = PlayerAvatar.instance;
             var loveUpgrade = Upgrades.GetUpgrade("GenesisLove");
             player.playerHealth.Hurt(
-                5 + (loveUpgrade != null ? loveUpgrade.GetLevel(player) * 5 : 0),
+                GenesisPlugin.biteDmg + (loveUpgrade != null ? loveUpgrade.GetLevel(player) * 5 : 0),
                 false
             );
             return;
@@ -206,7 +206,7 @@ public class GenesisHealBehaviour : MonoBehaviourPun
         var player = PlayerAvatar.instance;
         var loveUpgrade = Upgrades.GetUpgrade("GenesisLove");
         player.playerHealth.Hurt(
-            5 + (loveUpgrade != null ? loveUpgrade.GetLevel(player) * 5 : 0),
+            GenesisPlugin.biteDmg + (loveUpgrade != null ? loveUpgrade.GetLevel(player) * 5 : 0),
             false
         );
     }
