@@ -349,8 +349,7 @@ public class GenesisPlugin : BaseUnityPlugin
         Vector3 pos = new Vector3(v[0], v[1], v[2]);
 
         // find the switch by its position
-        ValuablePropSwitch[] all = FindObjectsOfType<ValuablePropSwitch>(true);
-        foreach (ValuablePropSwitch s in all)
+        foreach (ValuablePropSwitch s in FindObjectsOfType<ValuablePropSwitch>(true))
         {
             // A squared distance of 0.01 allows a gap of up to 0.1 m between the sent and the
             // local position, and the first match wins.
@@ -518,8 +517,7 @@ public class GenesisPlugin : BaseUnityPlugin
             List<Vector3> occupied = new List<Vector3>();
             // Every valuable still present, spawned by the game or anything else, counts as
             // occupied.
-            ValuableObject[] all = FindObjectsOfType<ValuableObject>();
-            foreach (ValuableObject v in all)
+            foreach (ValuableObject v in FindObjectsOfType<ValuableObject>())
                 occupied.Add(v.transform.position);
             
             // Remove any candidate too close to an existing valuable
@@ -544,8 +542,7 @@ public class GenesisPlugin : BaseUnityPlugin
                     int idx = UnityEngine.Random.Range(0, spots.Count);
                     Tuple<Vector3, Quaternion, ValuablePropSwitch> spot = spots[idx];
 
-                    Vector3 pos = spot.Item1;
-                    REPOLib.Modules.Valuables.SpawnValuable(cat, pos, spot.Item2);
+                    REPOLib.Modules.Valuables.SpawnValuable(cat, spot.Item1, spot.Item2);
                     spots.RemoveAt(idx);
 
                     // hide prop if its visible and broadcast it to the other clients
